@@ -129,6 +129,16 @@ namespace Blocks.Net
             netResponseHandlers.Add(_handler);
         }
 
+        public static void RegisterResponseHandler(uint opCode, ResponseHandlerWithError _handler)
+        {
+            responseHandlers[opCode] = _handler;
+        }
+
+        public static void RegisterResponseHandler(uint opCode, ResponseHandler _handler)
+        {
+            noErrResponseHandlers[opCode] = _handler;
+        }
+
         public static void SetGlobalNetErorrHandler(NetWorkErrorHandler errorHandler)
         {
             globalErrorHandler = errorHandler;

@@ -1,0 +1,10 @@
+namespace Blocks
+{
+    public enum AssetsCheckError
+    {
+        Finished,
+        IOSLoseFocus,
+        DecompressError,
+        DownloadError
+    }
+}

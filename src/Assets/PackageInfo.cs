@@ -1,0 +1,7 @@
+namespace Blocks
+{
+    public static class PackageInfo
+    {
+        public static SignInfo signInfo;
+    }
+}

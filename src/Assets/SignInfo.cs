@@ -1,0 +1,10 @@
+using System;
+
+namespace Blocks
+{
+    [Serializable]
+    public class SignInfo
+    {
+        public string team_id;
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Blocks
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class MessageHandleAttribute : Attribute
+    {
+    }
+}

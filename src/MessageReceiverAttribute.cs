@@ -1,0 +1,9 @@
+using System;
+
+namespace Blocks
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class MessageReceiverAttribute : Attribute
+    {
+    }
+}

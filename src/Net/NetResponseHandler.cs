@@ -1,0 +1,4 @@
+namespace Blocks.Net
+{
+    public delegate bool NetResponseHandler(uint opcode, NetError netError, byte[] bytes);
+}

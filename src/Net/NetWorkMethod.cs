@@ -1,0 +1,10 @@
+namespace Blocks.Net
+{
+    public enum NetWorkMethod
+    {
+        HTTP,
+        HTTPS,
+        TCP,
+        WEBSOCKET
+    }
+}

@@ -1,0 +1,1 @@
+print("LobbyMain: lobby started")

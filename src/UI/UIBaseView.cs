@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Blocks.UI
+{
+    public class UIBaseView : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Unity's UI Button: a click is onClick.Invoke().
+using UnityEngine.Events;
+
+namespace UnityEngine.UI
+{
+    public class Button : Component
+    {
+        public UnityEvent onClick { get; } = new UnityEvent();
+    }
+}
