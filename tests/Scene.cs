@@ -96,6 +96,7 @@ namespace Blocks.Tests
                     context.Response.StatusCode = 404;
                     return;
                 }
+                context.Response.ContentLength64 = file.data.Length;
                 await context.Response.OutputStream.WriteAsync(file.data);
             });
         }
