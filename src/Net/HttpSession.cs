@@ -147,9 +147,8 @@ namespace Blocks.Net
                             {
                                 //读节包头
                                 byte[] head = new byte[PACK_HEAD_SIZE];
-                                // Stream.Read may return fewer bytes than asked even when more
-                                // data follows, which is logged here as an error.
-                                int headLength = stream.Read(head, 0, PACK_HEAD_SIZE);
+                                // Reads until the head is whole or the stream ends.
+                                int headLength = stream.ReadAtLeast(head, PACK_HEAD_SIZE, false);
                                 if (headLength == 0)
                                     break;
                                 if (headLength != PACK_HEAD_SIZE)
@@ -164,8 +163,8 @@ namespace Blocks.Net
                                 //读包体
                                 bodyLength -= PACK_HEAD_SIZE;
                                 byte[] body = new byte[bodyLength];
-                                // Same partial-read rule as the header applies to the body.
-                                int bodyLeftLength = stream.Read(body, 0, bodyLength);
+                                // Same whole-read rule as the header applies to the body.
+                                int bodyLeftLength = stream.ReadAtLeast(body, bodyLength, false);
                                 if (bodyLeftLength != bodyLength)
                                 {
                                     Debug.LogError("Read response stream body error, left bit length is " + bodyLeftLength);

@@ -16,11 +16,13 @@ namespace Blocks.Net
             switch (method)
             {
                 case NetWorkMethod.HTTP:                    
-                    ipAddress = "http://" + ipAddress;
+                    if (!ipAddress.StartsWith("http://"))
+                        ipAddress = "http://" + ipAddress;
                     session = new HttpSession();
                     break;
                 case NetWorkMethod.HTTPS:    
-                    ipAddress = "https://" + ipAddress;
+                    if (!ipAddress.StartsWith("https://"))
+                        ipAddress = "https://" + ipAddress;
                     session = new HttpSession();
                     break;
                 case NetWorkMethod.TCP:
