@@ -47,7 +47,6 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            m_Operation.webRequest = this;
             if (timeout > 0)
             {
                 m_Cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
