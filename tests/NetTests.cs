@@ -92,6 +92,7 @@ namespace Blocks.Tests
             var net = Dial(NetWorkMethod.HTTP, "127.0.0.1", port, "/");
             net.Dial();
             Send(net, 5, new byte[] {1});
+            RunUntil(() => replies.Count == 1);
             Send(net, 8, null);
             RunUntil(() => replies.Count == 2);
             Assert.Equal((NetError.OK, "1"), replies[0]);
