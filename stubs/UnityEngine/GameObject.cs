@@ -60,14 +60,7 @@ namespace UnityEngine
 
         public T GetComponent<T>()
         {
-            foreach (var component in m_Components)
-            {
-                if (component is T t && !component.m_Destroyed)
-                {
-                    return t;
-                }
-            }
-            return default;
+            return (T) (object) GetComponent(typeof(T));
         }
 
         Component GetComponent(Type type)

@@ -2,6 +2,7 @@
 // outcome reaches the request and its download handler on the player loop's thread.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,11 +69,7 @@ namespace UnityEngine.Networking
                 {
                     var code = (long) response.StatusCode;
                     var headers = new Dictionary<string, string>();
-                    foreach (var header in response.Headers)
-                    {
-                        headers[header.Key] = string.Join(", ", header.Value);
-                    }
-                    foreach (var header in response.Content.Headers)
+                    foreach (var header in response.Headers.Concat(response.Content.Headers))
                     {
                         headers[header.Key] = string.Join(", ", header.Value);
                     }
