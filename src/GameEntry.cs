@@ -290,7 +290,7 @@ namespace Blocks
         private IEnumerator IDownloadAndroid(string url, string downloadPath)
         {
             view.DisplayProgressText(true);
-            var request = UnityWebRequest.Get(url);
+            using var request = UnityWebRequest.Get(url);
             var handler = new ContinuableDownloadHandler(request, downloadPath);
             request.downloadHandler = handler;
             request.SendWebRequest();

@@ -25,20 +25,20 @@ namespace Blocks
 
         private void OnClickConfirmButton()
         {
+            UIManager.CloseView(this);
             if (confirmCallBack != null)
             {
                 confirmCallBack();
             }
-            UIManager.CloseView(this);
         }
 
         private void OnClickCancelButton()
         {
+            UIManager.CloseView(this);
             if (cancleCallBack != null)
             {
                 cancleCallBack();
             }
-            UIManager.CloseView(this);
         }
 
         public void ShowDialog(string content, Action confirmFunc = null, Action cancelFunc = null,

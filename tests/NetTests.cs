@@ -191,15 +191,17 @@ namespace Blocks.Tests
             var net = Simulator(server);
             var warnings = new List<bool>();
             NetWrapper.RegisterWarningHandler(warnings.Add);
-            NetError? paired = null, repeated = null, timedOut = null;
+            NetError? paired = null, repeated = null, repeatable = null, timedOut = null;
             NetWrapper.SendRequest(net, new NetWrapper.NetRequest {opCode = 1, resCode = 2, warningTime = 0, resWithError = (e, b) => paired = e});
             NetWrapper.SendRequest(net, new NetWrapper.NetRequest {opCode = 3, resCode = 2, resWithError = (e, b) => repeated = e});
+            NetWrapper.SendRequest(net, new NetWrapper.NetRequest {opCode = 7, resCode = 2, forbidRepeat = false, resWithError = (e, b) => repeatable = e});
             NetWrapper.SendRequest(net, new NetWrapper.NetRequest {opCode = 4, timeOut = 0.2f, warningTime = -2, resWithError = (e, b) => timedOut = e});
             server.Reply(2, NetError.OK, new byte[0]);
             RunUntil(() => paired != null && timedOut != null);
 
             Assert.Equal(NetError.OK, paired);
             Assert.Equal(NetError.REQUEST_REPEATED, repeated);
+            Assert.Equal(NetError.REQUEST_REPEATED, repeatable);
             Assert.Equal(NetError.TIMEOUT, timedOut);
             Assert.Equal(new[] {true, false}, warnings);
             Assert.Equal(new uint[] {1, 4}, server.Requests);

@@ -43,5 +43,11 @@ namespace Blocks
         {
             file.Close();
         }
+
+        public override void Dispose()
+        {
+            file.Close();
+            base.Dispose();
+        }
     }
 }

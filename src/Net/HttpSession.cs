@@ -215,6 +215,7 @@ namespace Blocks.Net
                             break;
                     }
                     packBuffer.Enqueue(errPack);
+                    response.Close();
                 }
             }
             catch (Exception exception)

@@ -97,10 +97,16 @@ namespace Blocks.Net
             if (!sending)
                 return false;
 
-            // A timeOut of 0 disables the deadline; on timeout requests still running are neither
-            // aborted nor removed.
+            // A timeOut of 0 disables the deadline; on timeout requests still running are aborted
+            // and removed.
             if (timeOut != 0 && Time.realtimeSinceStartup - beginTime >= timeOut)
             {
+                for (int i = 0; i < requests.Count; i++)
+                {
+                    requests[i].Abort();
+                    requests[i].Dispose();
+                }
+                requests.Clear();
                 return true;
             }
 
@@ -118,13 +124,14 @@ namespace Blocks.Net
                     }
                     else
                     {
-                        // Throws if the same URL was added twice, because the dictionary key is
+                        // The same URL added twice keeps one entry, because the dictionary key is
                         // the URL.
-                        datas.Add(request.url, request.downloadHandler.data);
+                        datas[request.url] = request.downloadHandler.data;
                     }
 
                     requests.RemoveAt(i);
                     downloaded += request.downloadedBytes;
+                    request.Dispose();
                 }
                 else
                 {

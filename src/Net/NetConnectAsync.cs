@@ -29,10 +29,8 @@ namespace Blocks.Net
 
         public override bool MoveNext()
         {
-            if (Time.realtimeSinceStartup - beginTime >= timeOut)
+            if (!isDone && Time.realtimeSinceStartup - beginTime >= timeOut)
             {
-                // Overrides connectResult to false even if the connect already succeeded, as long
-                // as time has run out.
                 SetDone(false);
             }
             return base.MoveNext();

@@ -13,6 +13,8 @@ namespace Blocks.Net
 
         public override void Dial(Action callback = null)
         {
+            Close();
+            Dispose();
             switch (method)
             {
                 case NetWorkMethod.HTTP:                    

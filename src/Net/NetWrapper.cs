@@ -174,7 +174,9 @@ namespace Blocks.Net
             // Rejects with REQUEST_REPEATED before sending, so a duplicate never reaches the
             // server.
             req.Check();
-            if (req.forbidRepeat)
+            NetResponseListener listener;
+            // A pending single request forbids repeats on its resCode for every later request.
+            if (req.forbidRepeat || requestDic.TryGetValue(req.resCode, out listener) && listener.single)
             {
                 // 重复Request
                 if (requestDic.ContainsKey(req.resCode))
@@ -190,7 +192,6 @@ namespace Blocks.Net
 
             // 注册请求响应
             NetRequestAsync netAsync = new NetRequestAsync(req);
-            NetResponseListener listener;
             // Requests without forbidRepeat share one queued listener per resCode and are answered
             // in send order.
             if(!requestDic.TryGetValue(req.resCode,out listener)){
@@ -217,7 +218,8 @@ namespace Blocks.Net
             yield return netAsync;
 
             // 移除最后一个已完成
-            if(listener.IsDone()){
+            NetResponseListener current;
+            if(listener.IsDone() && requestDic.TryGetValue(netAsync.request.resCode, out current) && current == listener){
                 requestDic.Remove(netAsync.request.resCode);
             }
 
@@ -419,7 +421,7 @@ namespace Blocks.Net
         class NetResponseListener
         {
             // 相应必须唯一
-            bool single;
+            internal bool single;
 
             NetRequestAsync reqAsync;
 

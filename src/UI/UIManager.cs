@@ -47,6 +47,7 @@ namespace Blocks.UI
         public static void CloseView(UIBaseView view)
         {
             views.Remove(view);
+            view.gameObject.SetActive(false);
             Object.Destroy(view.gameObject);
         }
 

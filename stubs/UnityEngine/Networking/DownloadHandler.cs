@@ -1,9 +1,10 @@
 // Stand-in for Unity's DownloadHandler: UnityWebRequest hands it the response on the player loop's thread.
+using System;
 using System.Text;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler
+    public class DownloadHandler : IDisposable
     {
         public byte[] data => GetData();
 
@@ -31,6 +32,10 @@ namespace UnityEngine.Networking
         }
 
         protected virtual void CompleteContent()
+        {
+        }
+
+        public virtual void Dispose()
         {
         }
 

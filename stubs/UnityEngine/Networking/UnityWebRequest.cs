@@ -119,9 +119,15 @@ namespace UnityEngine.Networking
             }
         }
 
+        public void Abort()
+        {
+            m_Cancel.Cancel();
+        }
+
         public void Dispose()
         {
             m_Cancel.Cancel();
+            downloadHandler?.Dispose();
         }
     }
 }
