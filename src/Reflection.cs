@@ -18,8 +18,7 @@ namespace Blocks
             foreach (Type type in types)
             {
                 
-                var rcvAttributes = (MessageReceiverAttribute[])
-                    type.GetCustomAttributes(typeof(MessageReceiverAttribute), true);
+                var rcvAttributes = type.GetCustomAttributes(typeof(MessageReceiverAttribute), true);
                 if (rcvAttributes.Length == 0)
                 {
                     continue;
