@@ -19,7 +19,6 @@ namespace Blocks
         {
             R_ProgressSli.value = 1.0f;
             R_ProgressTxt.text = "";
-            R_ProgressTxt.text = "";
             R_SpeedTxt.text = "";
             R_DownloadedTxt.text = "";
             R_VersionCodeTxt.text = Application.version;
